@@ -206,12 +206,13 @@ namespace DataCapture
                     }
                 }
             }
-            // This writes the last protocol in the file, which no following header line flushed.
-            // The value is still returned, and across instance items it becomes the starting
-            // protocol for the next file.
+            // This writes the last protocol in the file, which no following header line flushed,
+            // and forgets it like the flush above, so the next instance item starts afresh.
             if (protocol != null)
             {
                 XMLWriter(pen, protocol);
+                protocol = null;
+                strokeTime = new Dictionary<long, int[]>();
             }
             reader.Close();
             cs.Close();
@@ -251,10 +252,10 @@ namespace DataCapture
                 }
                 DisplayData(penletData, pen);
                 RegisterForNewApplicationData();                    
+                // Strokes are cleared only after this pen's data was pulled, even when
+                // DisplayData logged an error.
+                ClearPen(pen);
             }
-            // Strokes are cleared even when the handler was already registered or DisplayData
-            // logged an error, so data not yet written to XML is lost from the pen.
-            ClearPen(pen);
 
             Console.WriteLine("\n\nConnect new pen or press ENTER key to exit.");
         }
@@ -344,10 +345,8 @@ namespace DataCapture
                 if (strokeTime.TryGetValue(creationTime - i, out res) && res.Length == nPoints)
                     return res;
             }
-            // When nothing matches, this can still be a non-null array of the wrong length left by
-            // the last successful TryGetValue, so callers that index it by vertex position rely on
-            // the length check here.
-            return res;
+            // Nothing matched: the stroke is left out.
+            return null;
         }
 
         /// <summary>

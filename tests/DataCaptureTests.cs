@@ -33,6 +33,32 @@ namespace DataCapture.Tests
         }
 
         [Fact]
+        public void LeavesOutAStrokeThatMatchesNoTimeAndKeepsTheNext()
+        {
+            using (Run run = new Run())
+            {
+                // 5199 holds 3 points, but the one time in its window, 5000, has 2 offsets.
+                run.DockPen("PEN-1", "#5000\n1:2\n##0:1:2\n", "5199 1,1 2,2 3,3\n5150 4,4 5,5\n");
+                run.Start();
+                run.WaitFor(Run.Prompt);
+                Assert.Equal(new[] { "1_1.xml: Page 1 [1-2 5151@4,4 5152@5,5]" }, run.Protocols());
+            }
+        }
+
+        [Fact]
+        public void WritesEachProtocolOnceAcrossInstanceItems()
+        {
+            using (Run run = new Run())
+            {
+                run.DockPen("PEN-1", "HWS/p/a/i1/data.txt", "#1000\n0:10:20\n##0:1:2\n", "HWS/p/a/i2/data.txt", "#2000\n0:15\n##1:3:4\n",
+                    "h/title.txt", "HandSpy", "h/1_0.txt", Run.Strokes);
+                run.Start();
+                run.WaitFor(Run.Prompt);
+                Assert.Equal(Run.Protocols2, run.Protocols());
+            }
+        }
+
+        [Fact]
         public void PullsNewDataAfterARedock()
         {
             using (Run run = new Run())
@@ -80,6 +106,19 @@ namespace DataCapture.Tests
                 string registrations = File.ReadAllText(Path.Combine(run.Dock, "registrations.txt"));
                 Assert.Contains("DataCapture.exe DataCapture 1.0 PAUTO_DESKTOP", registrations);
                 Assert.Contains("package HWS", registrations);
+            }
+        }
+
+        [Fact]
+        public void KeepsTheStrokesOfASecondPenThatWasNotPulled()
+        {
+            using (Run run = new Run())
+            {
+                run.DockPen("PEN-1", Run.Data, Run.Strokes);
+                string second = run.DockPen("PEN-2", Run.Data, Run.Strokes);
+                run.Start();
+                run.WaitFor(Run.Prompt, 2);
+                Assert.True(File.Exists(Path.Combine(second, "h", "1_0.txt")));
             }
         }
     }
