@@ -22,6 +22,7 @@ namespace DataCapture
         private const string            DATA_FILE     = "data.txt";
         private static bool foundPen                  = false;
         private static bool handlerRegistered         = false;
+        private static bool pullFailed                = false;
         private static string STROKE_FILE = Environment.CurrentDirectory + "\\protocol.js";
         private static Dictionary<long, int[]> strokeTime = new Dictionary<long, int[]>();
         private static string dirpath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\Recolha";
@@ -128,14 +129,16 @@ namespace DataCapture
                             protocol = PenDataFileReader(pen, protocol, instanceItem);
                     }
                 }
-
-                // The container context is closed only when every item was read. An exception
-                // skips this line.
-                penletData.FileContext.CloseContext();             
             }
             catch (Exception ex)
             {
                 HandleError(ex);
+                pullFailed = true;
+            }
+            finally
+            {
+                // The container context is closed whether or not every item was read.
+                penletData.FileContext.CloseContext();             
             }
             return protocol;
         }
@@ -147,75 +150,81 @@ namespace DataCapture
             string s;
             long time = 0;
             long lastHeader = 0;
-            while((s = reader.ReadLine()) != null){
-                char[] separator = { ':' };
-                // A "--" line starts a new group, so the next single-"#" time line is treated as
-                // the group's first timestamp and may flush the previous protocol.
-                if (s.StartsWith("--"))
-                {
-                    lastHeader = 0;
-                }
-                else if (s.Trim().StartsWith("#"))
-                {
-                    // "##" lines carry the protocol fields split on ':'. XMLWriter reads fields 0,
-                    // 1 and 2, so fewer than three fields will throw there.
-                    if (s.StartsWith("##"))
-                        protocol = s.Substring(2).Split(':');
+            try
+            {
+                while((s = reader.ReadLine()) != null){
+                    char[] separator = { ':' };
+                    // A "--" line starts a new group, so the next single-"#" time line is treated as
+                    // the group's first timestamp and may flush the previous protocol.
+                    if (s.StartsWith("--"))
+                    {
+                        lastHeader = 0;
+                    }
+                    else if (s.Trim().StartsWith("#"))
+                    {
+                        // "##" lines carry the protocol fields split on ':'. XMLWriter reads fields 0,
+                        // 1 and 2, so fewer than three fields will throw there.
+                        if (s.StartsWith("##"))
+                            protocol = s.Substring(2).Split(':');
+                        else
+                        {
+                            // A single "#" line holds a time that keys the offset lines after it.
+                            // long.Parse throws on non-numeric text; the reader and the stream are
+                            // still closed below.
+                            string line = s.Substring(1);
+                            time = long.Parse(line);
+                            // Only the first time after a "--" flushes. Later times in the same group
+                            // just re-key the following offset lines.
+                            if (lastHeader == 0)
+                            {
+                                if (protocol != null)
+                                {
+                                    // The pending protocol is written before the dictionary is
+                                    // replaced, because XMLWriter matches pen strokes against the
+                                    // offsets gathered so far.
+                                    XMLWriter(pen, protocol);
+                                    protocol = null;
+                                    // This starts a fresh offset map for the next protocol, so times
+                                    // from different groups never match across files.
+                                    strokeTime = new Dictionary<long, int[]>();
+                                }
+                                lastHeader = time;
+                            }
+                        }
+                    }
                     else
                     {
-                        // A single "#" line holds a time that keys the offset lines after it.
-                        // long.Parse throws on non-numeric text, and the exception leaves this
-                        // method without closing the reader or the stream.
-                        string line = s.Substring(1);
-                        time = long.Parse(line);
-                        // Only the first time after a "--" flushes. Later times in the same group
-                        // just re-key the following offset lines.
-                        if (lastHeader == 0)
+                        // Empty pieces are dropped, so "3::5" gives two offsets and a stroke needs
+                        // exactly two vertices to match it.
+                        string[] raw = s.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+                        int index = 0;
+                        int[] increments = new int[raw.Length];
+                        foreach (string sn in raw)
                         {
-                            if (protocol != null)
-                            {
-                                // The pending protocol is written before the dictionary is
-                                // replaced, because XMLWriter matches pen strokes against the
-                                // offsets gathered so far.
-                                XMLWriter(pen, protocol);
-                                protocol = null;
-                                // This starts a fresh offset map for the next protocol, so times
-                                // from different groups never match across files.
-                                strokeTime = new Dictionary<long, int[]>();
-                            }
-                            lastHeader = time;
+                            increments[index++] = int.Parse(sn);
+                        }
+                        // When a time repeats, the first offset line recorded for it is kept and later
+                        // ones are ignored.
+                        if (!strokeTime.ContainsKey(time))
+                        {
+                            strokeTime.Add(time, increments);
                         }
                     }
                 }
-                else
+                // This writes the last protocol in the file, which no following header line flushed,
+                // and forgets it like the flush above, so the next instance item starts afresh.
+                if (protocol != null)
                 {
-                    // Empty pieces are dropped, so "3::5" gives two offsets and a stroke needs
-                    // exactly two vertices to match it.
-                    string[] raw = s.Split(separator, StringSplitOptions.RemoveEmptyEntries);
-                    int index = 0;
-                    int[] increments = new int[raw.Length];
-                    foreach (string sn in raw)
-                    {
-                        increments[index++] = int.Parse(sn);
-                    }
-                    // When a time repeats, the first offset line recorded for it is kept and later
-                    // ones are ignored.
-                    if (!strokeTime.ContainsKey(time))
-                    {
-                        strokeTime.Add(time, increments);
-                    }
+                    XMLWriter(pen, protocol);
+                    protocol = null;
+                    strokeTime = new Dictionary<long, int[]>();
                 }
             }
-            // This writes the last protocol in the file, which no following header line flushed,
-            // and forgets it like the flush above, so the next instance item starts afresh.
-            if (protocol != null)
+            finally
             {
-                XMLWriter(pen, protocol);
-                protocol = null;
-                strokeTime = new Dictionary<long, int[]>();
+                reader.Close();
+                cs.Close();
             }
-            reader.Close();
-            cs.Close();
             return protocol;
         }
 
@@ -250,11 +259,13 @@ namespace DataCapture
                     // and can be pulled on the next attach.
                     return;
                 }
+                pullFailed = false;
                 DisplayData(penletData, pen);
                 RegisterForNewApplicationData();                    
-                // Strokes are cleared only after this pen's data was pulled, even when
-                // DisplayData logged an error.
-                ClearPen(pen);
+                // Strokes are cleared only after this pen's data was pulled and written without an
+                // error, so a failed read or write leaves them on the pen for the next attach.
+                if (!pullFailed)
+                    ClearPen(pen);
             }
 
             Console.WriteLine("\n\nConnect new pen or press ENTER key to exit.");
@@ -268,6 +279,7 @@ namespace DataCapture
 
         private static void DecodeStrokes(Smartpen pen, ChangeItem item, ulong time, TextWriter strokeFile, string startTime, string endTime){
             string fileName = string.Format("{0}_{1}", item.Title, DOC_DATA_FILE);
+            Livescribe.DesktopSDK.PenData.Document doc = null;
             try
             {
                 // get file data from Smartpen
@@ -275,7 +287,7 @@ namespace DataCapture
 
                 // load decompressed file into document
                 Container container = new Container(fileName);
-                Livescribe.DesktopSDK.PenData.Document doc = container.Document;
+                doc = container.Document;
 
                 // collect page patterns and strokes
                 foreach (PageChangeItem pageChangeItem in item.Pages)
@@ -309,17 +321,18 @@ namespace DataCapture
                         }
                     } // end stroke loop
                 } // end page loop
-
-                // prompt recycler to delete the container
-                doc.Close();
-
             }
             catch (Exception ex)
             {
                 HandleError(ex);
+                pullFailed = true;
             }
             finally
             {
+                // prompt recycler to delete the container
+                if (doc != null)
+                    doc.Close();
+
                 // delete the file that was pulled from the smartpen (and stored in the current working directory)
                 File.Delete(fileName);
             }
@@ -413,26 +426,32 @@ namespace DataCapture
             // A time of 0 passed to Update asks for the change list from the start, so every
             // matching item is decoded into each protocol's file.
             ulong time = 0;
-            SmartpenChangeList smartpenChangeList = pen.ChangeList;
-
-            // process new slates, pulling along with associated notebook and page data.
-            smartpenChangeList.Update(time);
-                        
-            // Every protocol file receives all strokes from items with this title. Only the offset
-            // matching in getTimeIncrements keeps a file limited to strokes whose timings belong
-            // to its protocol.
-            foreach (ChangeItem item in smartpenChangeList.ChangeItems)
+            try
             {
-                if (item.Title.Equals("HandSpy"))
+                SmartpenChangeList smartpenChangeList = pen.ChangeList;
+
+                // process new slates, pulling along with associated notebook and page data.
+                smartpenChangeList.Update(time);
+                            
+                // Every protocol file receives all strokes from items with this title. Only the offset
+                // matching in getTimeIncrements keeps a file limited to strokes whose timings belong
+                // to its protocol.
+                foreach (ChangeItem item in smartpenChangeList.ChangeItems)
                 {
-                    DecodeStrokes(pen, item, time, file, protocol[1], protocol[2]);      
-                }
-            }            
-            // The root element is closed after all strokes, so if the loop throws, the file is
-            // left without it.
-            file.WriteLine(@"</tns:protocol>");
-            file.Flush();
-            file.Close();
+                    if (item.Title.Equals("HandSpy"))
+                    {
+                        DecodeStrokes(pen, item, time, file, protocol[1], protocol[2]);      
+                    }
+                }            
+                // The root element is closed after all strokes, so if the loop throws, the file is
+                // left without it, but it is still closed.
+                file.WriteLine(@"</tns:protocol>");
+                file.Flush();
+            }
+            finally
+            {
+                file.Close();
+            }
         }
         #endregion     
 
@@ -443,9 +462,7 @@ namespace DataCapture
         /// <param name="ex"></param> 
         private static void HandleError(Exception ex)
         {
-            // The second argument is used as a format argument, and the message has no
-            // placeholder, so it is not printed.
-            Console.WriteLine("\nException: " + ex.Message, "Error");
+            Console.WriteLine("\nException: " + ex.Message);
             Console.WriteLine(ex.StackTrace);
         }
 

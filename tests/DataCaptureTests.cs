@@ -121,6 +121,21 @@ namespace DataCapture.Tests
                 Assert.True(File.Exists(Path.Combine(second, "h", "1_0.txt")));
             }
         }
+
+        // A time line that is no number in the penlet data, and a HandSpy page that can't be read.
+        [Theory]
+        [InlineData(Run.Data + "--\n#later\n", Run.Strokes)]
+        [InlineData(Run.Data, Run.Strokes + "6000 x,1\n")]
+        public void KeepsTheStrokesWhenThePullFails(string data, string strokes)
+        {
+            using (Run run = new Run())
+            {
+                string pen = run.DockPen("PEN-1", data, strokes);
+                run.Start();
+                Assert.Contains("Exception: ", run.WaitFor(Run.Prompt));
+                Assert.True(File.Exists(Path.Combine(pen, "h", "1_0.txt")));
+            }
+        }
     }
 
     public class HelperTests
