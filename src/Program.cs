@@ -171,8 +171,7 @@ namespace DataCapture
                             // A single "#" line holds a time that keys the offset lines after it.
                             // long.Parse throws on non-numeric text; the reader and the stream are
                             // still closed below.
-                            string line = s.Substring(1);
-                            time = long.Parse(line);
+                            time = long.Parse(s.Substring(1));
                             // Only the first time after a "--" flushes. Later times in the same group
                             // just re-key the following offset lines.
                             if (lastHeader == 0)
@@ -300,14 +299,12 @@ namespace DataCapture
                         foreach (KeyValuePair<long, Stroke> kp in strokeOwner)
                         {
                             long creationTime = kp.Key;
-                            Stroke stroke = (Stroke)kp.Value;
-                            Shape shape = (Shape)stroke;
-                            Point[] points = shape.GetVertices();
+                            Point[] points = kp.Value.GetVertices();
                             int i = 0;
                             // The offsets are added to the stroke's creation time to give one
                             // timestamp per vertex. Strokes with no matching offsets are left out
                             // of the file.
-                            int[] increments = getTimeIncrements((long)creationTime, points.Length);
+                            int[] increments = getTimeIncrements(creationTime, points.Length);
                             if (increments != null)
                             {
                                 strokeFile.WriteLine("<strokes start=\"" + startTime + "\" end=\"" + endTime + "\">");
@@ -409,7 +406,7 @@ namespace DataCapture
             // Field 0 is stored zero-based. The pen number in the file name and the layout Page
             // attribute is that value plus one.
             int penNumber       = Convert.ToInt32(protocol[0]) + 1;
-            TextWriter file     =  getWriter((penNumber) + "");
+            TextWriter file     =  getWriter(penNumber + "");
 
             file.WriteLine(string.Format(@"<?xml version=""1.0"" encoding=""UTF-8""?>{0}" +
                @"<tns:protocol code=""000"" xmlns:tns=""protocol"" xmlns:xsi=""http://www.research.example:8080/PenSpyPrototype"" xsi:schemaLocation=""protocol Protocol.xsd "">", "\n"));
