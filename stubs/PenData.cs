@@ -152,11 +152,11 @@ namespace Livescribe.DesktopSDK.AFP
     /// <summary>The strokes of one owner on a page: creation time and stroke.</summary>
     public class StrokeOwner : List<KeyValuePair<long, Stroke>> { }
 
-    public class Shape
+    public class Stroke
     {
         private readonly Point[] vertices;
 
-        public Shape(Point[] vertices)
+        public Stroke(Point[] vertices)
         {
             this.vertices = vertices;
         }
@@ -165,10 +165,5 @@ namespace Livescribe.DesktopSDK.AFP
         {
             return vertices;
         }
-    }
-
-    public class Stroke : Shape
-    {
-        public Stroke(Point[] vertices) : base(vertices) { }
     }
 }
